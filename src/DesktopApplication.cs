@@ -439,6 +439,7 @@ namespace PellaVan.Connect
             {
                 ConnectionListPanel.Children.Add(CreateConnectionOption(target));
             }
+            RenderRoutedAccess();
         }
 
         
