@@ -442,22 +442,21 @@ namespace PellaVan.Connect
             RenderRoutedAccess();
         }
 
-        
-private static TargetDto RepresentativeTarget(DeviceView device)
-{
-    // The first connection with an id is returned; a device whose connections all lack an id gives
-    // null.
-    return device == null ? null : device.Connections.FirstOrDefault(IsAvailable);
-}
+        private static TargetDto RepresentativeTarget(DeviceView device)
+        {
+            // The first connection with an id is returned; a device whose connections all lack an
+            // id gives null.
+            return device == null ? null : device.Connections.FirstOrDefault(IsAvailable);
+        }
 
-private static int RoutePrefixLength(string prefix)
-{
-    string[] bits = (prefix ?? "").Split('/');
-    int value;
-    return bits.Length == 2 && int.TryParse(bits[1], out value) ? value : 24;
-}
+        private static int RoutePrefixLength(string prefix)
+        {
+            string[] bits = (prefix ?? "").Split('/');
+            int value;
+            return bits.Length == 2 && int.TryParse(bits[1], out value) ? value : 24;
+        }
 
-private Border CreateConnectionOption(TargetDto target)
+        private Border CreateConnectionOption(TargetDto target)
         {
             bool available = IsAvailable(target);
             // A target counts as active only while its id has an entry among the tracked
