@@ -2,7 +2,9 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
 using System.Windows.Automation;
@@ -50,7 +52,7 @@ namespace PellaVan.Connect
         {
             // Every line touching the node is redrawn, whether the node is at the start or the
             // end.
-            foreach (TopologyLineBinding binding in _topologyLineBindings.Where(delegate(TopologyLineBinding item) { return item.StartNodeId == nodeId || item.EndNodeId == nodeId; }))
+            foreach (TopologyLineBinding binding in _topologyLineBindings.Where(item => item.StartNodeId == nodeId || item.EndNodeId == nodeId))
             {
                 UpdateTopologyLine(binding);
             }
@@ -247,7 +249,7 @@ namespace PellaVan.Connect
             row.Children.Add(iconHost);
             StackPanel text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             text.Children.Add(new TextBlock { Text = node.name ?? "Unnamed device", FontSize = 11, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
-            text.Children.Add(new TextBlock { Text = (node.template ?? "unknown"), FontSize = 9, Foreground = Brush("#63706A"), TextTrimming = TextTrimming.CharacterEllipsis });
+            text.Children.Add(new TextBlock { Text = node.template ?? "unknown", FontSize = 9, Foreground = Brush("#63706A"), TextTrimming = TextTrimming.CharacterEllipsis });
             Grid.SetColumn(text, 1);
             row.Children.Add(text);
             button.Content = row;
@@ -314,19 +316,19 @@ namespace PellaVan.Connect
                     _eveIconPackBytes = ReadResourceBytes("PellaVan.Connect.EveIcons.zip");
                 }
                 string hash;
-                using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
+                using (SHA256 sha = SHA256.Create())
                 {
                     // BitConverter gives "AB-CD-..." in upper case; removing the dashes and
                     // lowering it produces the 64-character form used in entry names.
                     hash = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(cacheKey))).Replace("-", "").ToLowerInvariant();
                 }
                 using (MemoryStream zipStream = new MemoryStream(_eveIconPackBytes, false))
-                using (System.IO.Compression.ZipArchive archive = new System.IO.Compression.ZipArchive(zipStream, System.IO.Compression.ZipArchiveMode.Read, false))
+                using (ZipArchive archive = new ZipArchive(zipStream, ZipArchiveMode.Read, false))
                 {
                     // Pack entries are named by the lowercase hex SHA-256 of the cache key, so the
                     // same icon name yields different entries for network and node lookups. A name
                     // that hashes to no entry returns null and the caller draws a glyph instead.
-                    System.IO.Compression.ZipArchiveEntry entry = archive.GetEntry("icons/" + hash + ".png");
+                    ZipArchiveEntry entry = archive.GetEntry("icons/" + hash + ".png");
                     // Empty entries and entries over 512 KiB (524288 bytes) are rejected before
                     // they are decompressed into memory.
                     if (entry == null || entry.Length < 1 || entry.Length > 512 * 1024)
